@@ -14,5 +14,6 @@ out=$(ocr tests/missing.png en); check 2 "找不到识别图片" $?
 out=$(ocr tests/run.sh en); check 1 "Error attempting to read image" $?
 lone=$(mktemp -d); cp -r bin "$lone"
 out=$(exe=$lone/bin/ZiXingOCR.exe ocr tests/en.png en); check 2 "识别组件不完整" $?
+rm -rf "$lone"
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
