@@ -57,7 +57,7 @@ namespace ZiXing {
                         if (text == "ready") {
                             // The file is read only once the page signals ready, and is always
                             // labelled PNG.
-                            string dataUrl = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(image));
+                            string dataUrl; try { dataUrl = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(image)); } catch (Exception ex) { fail("识别图片无法读取：" + ex.Message); return; }
                             core.PostWebMessageAsString("{\"image\":\"" + dataUrl + "\",\"language\":\"" + language + "\",\"vertical\":" + (vertical ? "true" : "false") + "}");
                         } else if (text.StartsWith("OK:")) {
                             // Drops the three-character prefix and writes only the text, with no

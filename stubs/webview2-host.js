@@ -7,8 +7,7 @@ const send = (...words) => process.stdout.write(words.map(w => Buffer.from(w).to
 const folders = {};
 
 (async () => {
-  const context = await chromium.launchPersistentContext(userData, { executablePath: browser, args: ['--no-sandbox', '--disable-gpu',
-    '--disable-background-networking', '--disable-component-update', '--disable-sync', '--no-first-run'] });
+  const context = await chromium.launchPersistentContext(userData, { executablePath: browser });
   // Mapped hosts are answered from their folders; the context's route reaches web workers too.
   await context.route(url => url.hostname in folders, route => {
     const url = new URL(route.request().url()), file = path.join(folders[url.hostname], decodeURIComponent(url.pathname));
