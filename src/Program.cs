@@ -36,7 +36,7 @@ namespace ZiXing {
             var form = new Form { ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Location = new Point(-32000, -32000), Size = new Size(8, 8), Opacity = 0 };
             var view = new WebView2 { Dock = DockStyle.Fill };
             form.Controls.Add(view);
-            // 80000 ms is 80 seconds, counted from form Load, so it covers browser startup as well
+            // Counted from form Load, so it covers browser startup as well
             // as recognition.
             var timer = new Timer { Interval = 80000 };
             timer.Tick += (s, e) => { timer.Stop(); Err("识别超时。"); code = 3; form.Close(); };
