@@ -67,7 +67,7 @@ namespace ZiXing {
                             code = 0; form.Close();
                         } else if (text.StartsWith("ERR:")) fail(text.Substring(4));
                     };
-                    core.NavigationCompleted += (o, n) => { if (!n.IsSuccess) fail("识别组件未能加载（" + n.WebErrorStatus.ToString() + "）。"); };
+                    core.NavigationCompleted += (o, n) => { if (!n.IsSuccess) fail("识别组件未能加载（" + n.WebErrorStatus + "）。"); };
                     core.Navigate("https://zixing-ocr.local/ocr-runner.html");
                 } catch (WebView2RuntimeNotFoundException) {
                     fail("这台电脑没有 Microsoft Edge WebView2 运行库，请安装后重试：https://go.microsoft.com/fwlink/p/?LinkId=2124703");
